@@ -73,12 +73,12 @@ namespace LongTermCare.Tests
 
         // Rules match whole tokens, and the left rule is tried before the right one.
         [Theory]
-        [InlineData("2", "T:left(L)=A")]
-        [InlineData("12", "T:[error]T(Q)S1題目Q1的答案不在左右路規則範圍內")]
-        public void RecursiveTree_MatchesQuestionRules(string sAnswer, string sExpected)
+        [InlineData("2", "1,2", "T:left(L)=A")]
+        [InlineData("1", "12", "T:[error]T(Q)S1題目Q1的答案不在左右路規則範圍內")]
+        public void RecursiveTree_MatchesQuestionRules(string sAnswer, string sLRule, string sExpected)
         {
             DataSet ds = TreeSet(sAnswer, "",
-                new[] { "Q", "root", "L", "T", "1", "Q1", "1,2", "2,3" },
+                new[] { "Q", "root", "L", "T", "1", "Q1", sLRule, "2,3" },
                 new[] { "L", "Q", "L", "left", "3", "A", "", "" },
                 new[] { "R", "Q", "R", "right", "3", "B", "", "" });
             Assert.Equal(new[] { sExpected }, Walk(ds, "B1"));
