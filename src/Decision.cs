@@ -234,11 +234,11 @@ namespace LongTermCare
                         #region 查找評估等級
                         dt = ds.Tables["MS_CARELEVEL"];
 
-                        // The total fTemp + floSum is formatted with the current culture, so a
-                        // comma decimal separator would break the filter. Bounds are inclusive on
+                        // The total fTemp + floSum is written in the invariant form that the filter
+                        // syntax reads, whatever the current culture. Bounds are inclusive on
                         // both ends: a total of 12.5 matches a level with CL_LTIME 10 and CL_UTIME
                         // 12.5. Only the first matching row is used.
-                        dt.DefaultView.RowFilter = " CL_BASECODE='" + EscapeFilter(sBaseCode) + "' and CL_LTIME<=" + (fTemp + floSum).ToString() + " and CL_UTIME>=" + (fTemp + floSum).ToString() + " ";
+                        dt.DefaultView.RowFilter = " CL_BASECODE='" + EscapeFilter(sBaseCode) + "' and CL_LTIME<=" + (fTemp + floSum).ToString(System.Globalization.CultureInfo.InvariantCulture) + " and CL_UTIME>=" + (fTemp + floSum).ToString(System.Globalization.CultureInfo.InvariantCulture) + " ";
 
                         dt = dt.DefaultView.ToTable();
                         if (dt.Rows.Count > 0)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -137,6 +138,22 @@ namespace LongTermCare.Tests
         public void Compute_LevelBoundsAreInclusive(string sEvaScore, string sExpected)
         {
             Assert.Equal(sExpected, new Decision().Compute(ComputeSet(sEvaScore, ""), "U1", "B1"));
+        }
+
+        // Scores are read in the current culture; the total is compared in the filter's own syntax.
+        [Fact]
+        public void Compute_FindsLevelUnderCommaDecimalCulture()
+        {
+            CultureInfo ciOld = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("CL2|2000", new Decision().Compute(ComputeSet("E1:10,5", ""), "U1", "B1"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = ciOld;
+            }
         }
 
         [Theory]
