@@ -73,20 +73,20 @@ namespace LongTermCare
                                 dt = ds.Tables["EVA_MEASURE"];
                                 dt.DefaultView.RowFilter = "MS_SN='" + EscapeFilter(sMS_SN) + "' ";
                                 dt = dt.DefaultView.ToTable();
-                                string strConF = "";
+                                string strScore = "";
                                 if (dt.Rows.Count > 0)
                                 {
-                                    strConF = dt.Rows[0][0].ToString();
+                                    strScore = dt.Rows[0][0].ToString();
                                 }
 
                                 // MS_RESULT-style "code:score|code:score" text. If no segment's
-                                // code equals BT_NODECODE, strConF keeps the whole joined string,
+                                // code equals BT_NODECODE, strScore keeps the whole joined string,
                                 // and Single.Parse then fails into the catch below.
-                                foreach (string sSplit in strConF.Split('|'))
+                                foreach (string sSplit in strScore.Split('|'))
                                 {
                                     if (sSplit.Split(':')[0] == dr["BT_NODECODE"].ToString())
                                     {
-                                        strConF = sSplit.Split(':')[1];
+                                        strScore = sSplit.Split(':')[1];
                                         break;
                                     }
                                 }
@@ -96,11 +96,11 @@ namespace LongTermCare
                                     // score strictly between them is reported as an error. If the
                                     // ranges overlap, left wins. Example: LRULE 3, RRULE 5, score
                                     // 4 gives an error.
-                                    if (Single.Parse(strConF) <= Single.Parse(dr["BT_LRULE"].ToString()))
+                                    if (Single.Parse(strScore) <= Single.Parse(dr["BT_LRULE"].ToString()))
                                     {
                                         RecursiveTree(ds, dr["BT_BASECODE"].ToString(), dr["BT_CODE"].ToString(), "L", sMS_SN, ref lstReturn, ref sRoot);
                                     }
-                                    else if (Single.Parse(dr["BT_RRULE"].ToString()) <= Single.Parse(strConF))
+                                    else if (Single.Parse(dr["BT_RRULE"].ToString()) <= Single.Parse(strScore))
                                     {
                                         RecursiveTree(ds, dr["BT_BASECODE"].ToString(), dr["BT_CODE"].ToString(), "R", sMS_SN, ref lstReturn, ref sRoot);
                                     }
@@ -154,13 +154,13 @@ namespace LongTermCare
 
         public string FilterEvaMsg(string sMsg)
         {
-            string stiResult = "";
+            string strResult = "";
             // If any tree reported an error, the whole summary is dropped and the method returns
             // an empty string.
             if (!sMsg.Contains("[error]"))
             {
                 string strSplit = "|";
-                stiResult = string.Join(strSplit, Array.ConvertAll<string, string>(sMsg.Split('|'), delegate(string sSplit)
+                strResult = string.Join(strSplit, Array.ConvertAll<string, string>(sMsg.Split('|'), delegate(string sSplit)
                  {
                      // Each segment must look like "root:name(code)=result", and this keeps
                      // "root:result". A segment with no ':' or '=' throws IndexOutOfRange. A name
@@ -169,7 +169,7 @@ namespace LongTermCare
                  }));
                 
             }
-            return stiResult;
+            return strResult;
         }
 
         public string Compute(DataSet ds,string sUserId,string sBaseCode) {
@@ -201,8 +201,8 @@ namespace LongTermCare
                         if (dt.Rows.Count > 0)
                         {
                             foreach (DataRow ddr in dt.Rows) {
-                                String[] _xxx = dr["MS_RESULT"].ToString().Split('|');
-                                foreach (String sz in _xxx) {
+                                String[] arrResult = dr["MS_RESULT"].ToString().Split('|');
+                                foreach (String sz in arrResult) {
                                     if (ddr["DMS_CODE"].ToString() == sz.Split(':')[0]) {
                                         // The same score is counted once per dimension row whose
                                         // code appears in MS_RESULT. A code listed twice in
