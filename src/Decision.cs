@@ -159,8 +159,7 @@ namespace LongTermCare
             // an empty string.
             if (!sMsg.Contains("[error]"))
             {
-                string strSplit = "|";
-                strResult = string.Join(strSplit, Array.ConvertAll<string, string>(sMsg.Split('|'), delegate(string sSplit)
+                strResult = string.Join("|", Array.ConvertAll<string, string>(sMsg.Split('|'), delegate(string sSplit)
                  {
                      // Each segment must look like "root:name(code)=result", and this keeps
                      // "root:result". A segment with no ':' or '=' throws IndexOutOfRange. A name
@@ -189,12 +188,10 @@ namespace LongTermCare
                     {
                         float floSum = 0;
                         Dictionary<String, String> dicGrid = new Dictionary<string, string>();
-                        dt = new DataTable();
                         dt = ds.Tables["MS_DIMENSION"];
-                        DataView dv = dt.DefaultView;
 
                         #region 加總 勾選構面分數
-                        dv.RowFilter = "DMS_CODE in ('" + string.Join("','", Array.ConvertAll<string, string>(dr["MS_RESULT"].ToString().Split('|'), delegate(string sSplit){
+                        dt.DefaultView.RowFilter = "DMS_CODE in ('" + string.Join("','", Array.ConvertAll<string, string>(dr["MS_RESULT"].ToString().Split('|'), delegate(string sSplit){
                                                                                                                 return EscapeFilter(sSplit.Split(':')[0]);
                                                                                                             })) + "') and DMS_BASECODE='" + EscapeFilter(sBaseCode) + "' ";
                         dt = dt.DefaultView.ToTable();
